@@ -1,4 +1,3 @@
-using BesExtension.OrchestrationCommunication;
 using System;
 
 namespace BesExtension.OrchCommunication.Domain
@@ -8,7 +7,7 @@ namespace BesExtension.OrchCommunication.Domain
     /// </summary>
     internal class ConnectToOrchInfo
     {
-        public OrchCommProvider.eOrchCommunicationProviderType OrchCommunicationProviderType { get; set; }
+        public eOrchCommunicationProviderType OrchCommunicationProviderType { get; set; }
         public String? ConnectionInfoJson { get; set; }
     }
 }

@@ -21,7 +21,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
-using static BesExtension.OrchestrationCommunication.OrchCommProvider;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace BesExtension.OrchCommunication.Providers.SignalrR
