@@ -68,11 +68,11 @@ namespace NotificationWindow
             TitleText = title;
             ContentText = content;
             Image = image;
-            m_closeAt = DateTime.Now.AddMilliseconds(Delay);
             m_window.Size = Size;
             m_window.Invalidate();
             if (m_window.Visible)
             {
+                m_closeAt = DateTime.Now.AddMilliseconds(Delay);
                 return;
             }
 

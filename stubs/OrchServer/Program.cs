@@ -1,8 +1,8 @@
 // Stand-in for the orchestration server: a SignalR hub at /orch (JSON and MessagePack protocols)
 // that echoes SendString back to its caller and sends typed calls typed on standard input.
-using System.IO.Compression;
 using System.Text;
 using BesExtension.OrchCommunication.Domain;
+using BesExtension.Utils;
 using MessagePack;
 using Microsoft.AspNetCore.SignalR;
 using Orchestration.Model;
@@ -59,9 +59,9 @@ class OrchHub : Hub
         string? text = data.Data;
         if (data.DataGzip != null)
         {
-            using var unzip = new GZipStream(new MemoryStream(data.DataGzip), CompressionMode.Decompress);
-            using var reader = new StreamReader(unzip, Encoding.UTF8);
-            text = reader.ReadToEnd();
+            using var unzipped = new MemoryStream();
+            GZipUtils.GzipDecompress(new MemoryStream(data.DataGzip), unzipped, false);
+            text = Encoding.UTF8.GetString(unzipped.ToArray());
         }
         Console.WriteLine($"SendString {text}");
         await Clients.Caller.SendAsync("Orch2FrontSendString", Guid.NewGuid().ToString(), data);
