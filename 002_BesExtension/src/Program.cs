@@ -65,6 +65,9 @@ namespace BesExtension
 
             // Inicia o Host
             host.Run();
+
+            // Keeps the mutex reachable until the host ends, so the GC cannot release the lock early.
+            GC.KeepAlive(mutex);
         }
 
         private static bool GetParams(string[] args)
@@ -77,13 +80,13 @@ namespace BesExtension
                 return false;
             }
 
-            // All stops at the first argument that fails, so later arguments are not parsed; the
-            // -1 check below still catches a missing port.
-            args.All(p => GetParam(p));
+            // All stops at the first argument that fails, so later arguments are not parsed; an
+            // argument that fails ends here even though its port field may hold the rejected value.
+            bool paramsOk = args.All(p => GetParam(p));
 
             // Both ports must have parsed; a repeated key such as two beZmqInPort entries leaves
             // the other port at -1.
-            if (BeInPort == -1 || BeOutPort == -1)
+            if (paramsOk == false || BeInPort == -1 || BeOutPort == -1)
             {
                 return false;
             }

@@ -29,6 +29,7 @@ public class BesExtensionTests
     [Theory]
     [InlineData("")]
     [InlineData("beZmqInPort=0 beZmqOutPort=5557")]
+    [InlineData("beZmqInPort=5556 beZmqOutPort=0")]
     [InlineData("beZmqInPort=5556 beZmqInPort=5557")]
     public void EndsAtOnceWithBadArguments(string args) => AssertEndsAtOnce(args);
 
