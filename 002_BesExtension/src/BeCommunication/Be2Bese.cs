@@ -143,5 +143,7 @@ internal class Be2Bese : IBe2Bese
                 m_logger.LogError($"Recebido: ex[{ex}]");
             }
         }
+
+        m_zmqBesExtensionInClient.Dispose();
     }
 }
