@@ -29,7 +29,7 @@ namespace BesExtension.OrchCommunication
 
             _dicOrchCommProviders = new Dictionary<eOrchCommunicationProviderType, IOrchCommunicationProvider>()
             {
-                { eOrchCommunicationProviderType.SignalR, new Providers.SignalrR.OrchCommProviderSignalR(loggerFactory, this) }
+                { eOrchCommunicationProviderType.SignalR, new Providers.SignalR.OrchCommProviderSignalR(loggerFactory, this) }
             };
         }
 

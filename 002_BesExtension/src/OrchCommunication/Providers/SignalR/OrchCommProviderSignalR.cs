@@ -1,7 +1,6 @@
 using BesExtension.BeCommunication;
 using BesExtension.BeCommunication.Domain;
 using BesExtension.OrchCommunication.Domain;
-using BesExtension.OrchCommunication.Providers.SignalR;
 using MessagePack;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -23,7 +22,7 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
-namespace BesExtension.OrchCommunication.Providers.SignalrR
+namespace BesExtension.OrchCommunication.Providers.SignalR
 {
     /// <summary>
     /// SignalR provider: owns one hub connection at a time, forwards outgoing strings to the hub
