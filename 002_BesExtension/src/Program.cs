@@ -106,7 +106,7 @@ namespace BesExtension
             // int.TryParse allows surrounding whitespace.
             switch (parr[0].Trim())
             {
-                case "beZmqInPort":
+                case B2bCommon.BE_IN_PORT_PARAM:
                     // TryParse writes the field even on failure, leaving 0, which the -1 check
                     // would not catch; the range test is what rejects it, keeping 1 to 65535.
                     if (int.TryParse(parr[1], out BeInPort) && BeInPort > 0 && BeInPort < 65536)
@@ -117,7 +117,7 @@ namespace BesExtension
                     {
                         return false;
                     }
-                case "beZmqOutPort":
+                case B2bCommon.BE_OUT_PORT_PARAM:
                     if (int.TryParse(parr[1], out BeOutPort) && BeOutPort > 0 && BeOutPort < 65536)
                     {
                         return true;

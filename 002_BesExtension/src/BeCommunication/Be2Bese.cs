@@ -28,7 +28,7 @@ internal class Be2Bese : IBe2Bese
     {
         m_logger = loggerFactory.CreateLogger("Be2Bese");
         m_orchCommunicationManager = orchCommunicationManager;
-        m_beOutPort = config.GetValue<int>("beZmqOutPort");
+        m_beOutPort = config.GetValue<int>(B2bCommon.BE_OUT_PORT_PARAM);
 
         m_logger.LogInformation($"Recebido parametros: beZmqOutPort[{m_beOutPort}]");
 
@@ -40,7 +40,7 @@ internal class Be2Bese : IBe2Bese
 
     protected async Task TaskComm()
     {
-        string zmqConnString = $"tcp://127.0.0.1:{m_beOutPort}";
+        string zmqConnString = $"{B2bCommon.BE_HOST}:{m_beOutPort}";
         m_zmqBesExtensionInClient.Connect(zmqConnString);
         m_logger.LogInformation($"TaskComm: Conectado no [{zmqConnString}]");
 

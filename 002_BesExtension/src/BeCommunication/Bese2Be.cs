@@ -28,9 +28,9 @@ internal class Bese2Be : IBese2Be
         m_logger.LogInformation("Inicializando BesExtension");
 
         // Obter as variaveis de configuracoes da aplicacao
-        int beZmqInPort = config.GetValue<int>("beZmqInPort");
+        int beZmqInPort = config.GetValue<int>(B2bCommon.BE_IN_PORT_PARAM);
 
-        string zmqConnString = $"tcp://127.0.0.1:{beZmqInPort}";
+        string zmqConnString = $"{B2bCommon.BE_HOST}:{beZmqInPort}";
         // This socket is shared by the startup task and MessageReceivedFromOrchestration, so every
         // send takes a lock on it.
         m_zmqBesExtensionOutClient = new PushSocket(zmqConnString);
