@@ -25,7 +25,7 @@ namespace BrowserExtensionNotify
             frm.Opacity = 0;
             
             SimpleServer theServer = new SimpleServer(frm);
-            Thread theThread = new System.Threading.Thread(new System.Threading.ThreadStart(theServer.RunServer));
+            Thread theThread = new Thread(theServer.RunServer);
             theThread.Start();
 
             Application.Run(frm);

@@ -61,7 +61,7 @@ namespace BesExtension
 
             // Exemplo de como recuperar uma das instâncias de serviços configuradas
             // Can also access the service directly through the service provider
-            var be2bese = host.Services.GetRequiredService<IBe2Bese>();
+            host.Services.GetRequiredService<IBe2Bese>();
 
             // Inicia o Host
             host.Run();

@@ -110,7 +110,7 @@ namespace BesExtension.OrchCommunication.Providers.SignalR
                         connectionBuilder = connectionBuilder.AddMessagePackProtocol(options =>
                         {
                             options.SerializerOptions = MessagePackSerializerOptions.Standard.WithCompression(m_config.MessagePackCompression);
-                        }); ;
+                        });
 
                         m_logger.LogInformation($"Connect: reqId[{reqId}] adicionado MessagePackProtocol");
                     }
