@@ -99,7 +99,7 @@ namespace BrowserExtensionNotify
         public void SafePopUpNotify(string text)
         {
             // With no '#' there is one field, used as the body under a fixed title. "A#B#C" sets
-            // header A, title A's successor B and body C; with four or more fields, only the first
+            // header A, title B and body C; with four or more fields, only the first
             // two are used and the header stays at the default.
             string[] res = text.Split('#');
             // Reset on every call, so a header set by an earlier three-field message does not

@@ -162,7 +162,7 @@ namespace BesExtension.OrchCommunication
         }
 
         /// <summary>
-        /// Relays orchestrator replies to the engine, sending the response code as its integer
+        /// Relays orchestrator replies to the front, sending the response code as its integer
         /// text.
         /// </summary>
         public void Orch2Front(string reqId, MessageResponseCode responseCode, string jsonMsg)
@@ -176,7 +176,7 @@ namespace BesExtension.OrchCommunication
         }
 
         /// <summary>
-        /// Entry point from the engine with JSON connection info; malformed JSON makes Deserialize
+        /// Entry point from the front with JSON connection info; malformed JSON makes Deserialize
         /// throw, while the literal null gives the error response below.
         /// </summary>
         public async Task<BeOrch2FrontResponse> Connect(string reqId, string jsonConnectionInfo)
